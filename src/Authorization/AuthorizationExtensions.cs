@@ -1,0 +1,6 @@
+namespace RangeDesk.Authorization
+{
+    public class AuthorizationExtensions
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace RangeDesk.Configuration
+{
+    public class RangeDeskOptions
+    {
+    }
+}

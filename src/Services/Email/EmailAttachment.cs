@@ -1,0 +1,3 @@
+namespace RangeDesk.Services.Email;
+
+public record EmailAttachment(string FileName, string ContentType, byte[] Content);

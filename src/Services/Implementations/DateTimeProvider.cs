@@ -1,0 +1,7 @@
+namespace RangeDesk.Services.Implementations;
+
+using RangeDesk.Services.Interfaces;
+
+public class DateTimeProvider
+{
+}
