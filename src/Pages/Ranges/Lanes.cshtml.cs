@@ -338,7 +338,7 @@ namespace RangeDesk.Pages.Ranges
                 });
             }
 
-            return RedirectToPage("/Ranges/Lanes", new { rangeId });
+            return RedirectToPage("/Ranges/Lanes", new { id = rangeId });
         }
 
         /// <summary>
@@ -394,7 +394,7 @@ namespace RangeDesk.Pages.Ranges
                 DataJson = JsonSerializer.Serialize(new { rangeId, laneId, laneName, AllowedWeaponIds = previousAllowedWeapons })
             });
 
-            return RedirectToPage("/Ranges/Lanes", new { rangeId });
+            return RedirectToPage("/Ranges/Lanes", new { id = rangeId });
         }
 
         private async Task LoadData(Guid rangeId, Guid? laneId)

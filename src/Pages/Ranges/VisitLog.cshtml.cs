@@ -69,6 +69,15 @@ namespace RangeDesk.Pages.Ranges
             var userId = currentUser?.Id;
             var ip = HttpContext.Connection.RemoteIpAddress?.ToString();
 
+            if (Id == null || Id == Guid.Empty)
+            {
+                Id = _rangeContextService.GetCurrentRangeId();
+            }
+            else
+            {
+                _rangeContextService.SetCurrentRangeId(Id.Value);
+            }
+
             if (!await _rangePermission.HasAsync(ShootingRangePermission.Visits_Record))
             {
                 await _auditService.LogAsync(new AuditEvent
@@ -81,15 +90,6 @@ namespace RangeDesk.Pages.Ranges
                 });
 
                 return Forbid();
-            }
-
-            if (Id == null || Id == Guid.Empty)
-            {
-                Id = _rangeContextService.GetCurrentRangeId();
-            }
-            else
-            {
-                _rangeContextService.SetCurrentRangeId(Id.Value);
             }
 
             if (Id == null || Id == Guid.Empty)

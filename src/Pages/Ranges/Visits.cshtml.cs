@@ -399,14 +399,14 @@ public class VisitsModel : PageModel
         if (EndVisit.IssueOperationalRules)
         {
             AddIssue(
-                VisitIssueType.OperationalRules,
+                VisitIssueType.OperationalRulesViolation,
                 EndVisit.IssuesNote);
         }
 
         if (EndVisit.IssueLaw)
         {
             AddIssue(
-                VisitIssueType.Law,
+                VisitIssueType.LawViolation,
                 EndVisit.IssuesNote);
         }
 

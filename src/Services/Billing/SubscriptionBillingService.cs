@@ -196,11 +196,11 @@ namespace RangeDesk.Services.Billing
 
             var att = new EmailAttachment(
 
-                fileName: $"Zalohova_faktura_{invoice.Number}.pdf",
+                FileName: $"Zalohova_faktura_{invoice.Number}.pdf",
 
-                contentType: "application/pdf",
+                ContentType: "application/pdf",
 
-                data: pdf);
+                Content: pdf);
 
 
 
@@ -360,11 +360,11 @@ namespace RangeDesk.Services.Billing
 
             var att = new EmailAttachment(
 
-                fileName: $"Faktura_{finalInvoice.Number}.pdf",
+                FileName: $"Faktura_{finalInvoice.Number}.pdf",
 
-                contentType: "application/pdf",
+                ContentType: "application/pdf",
 
-                data: pdf);
+                Content: pdf);
 
 
 

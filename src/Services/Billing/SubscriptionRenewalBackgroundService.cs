@@ -105,6 +105,8 @@ namespace RangeDesk.Services.Billing
 
             var ranges = await db.ShootingRange
 
+                .Include(r => r.CreatedByUser)
+
                 .Where(r => !r.IsDeleted &&
 
                             r.AutoRenewSubscription &&
