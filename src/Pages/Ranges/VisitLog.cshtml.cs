@@ -107,6 +107,7 @@ namespace RangeDesk.Pages.Ranges
             var baseQuery = _db.ShootingRangeVisits
                 .Include(v => v.RangeLane)
                 .Include(v => v.CreatedByEmployee).ThenInclude(e => e.User)
+                .Include(v => v.InstructorEmployee).ThenInclude(e => e!.User)
                 .Include(v => v.Weapons).ThenInclude(w => w.RangeWeapon)
                 .Include(v => v.Issues) 
                 .Where(v => v.ShootingRangeId == rangeId)
