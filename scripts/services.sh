@@ -72,7 +72,12 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null; then
         >"$DATA/smtp.log" 2>&1 < /dev/null &
 fi
 
-echo "$MAIL_USER:{PLAIN}$MAIL_PASSWORD" > "$DATA/dovecot.passwd"
+# A second account whose mailbox nobody writes to, for app instances that must not read the real inbox.
+mkdir -p "$DATA/IdleMaildir"/{new,cur,tmp} && chown -R vmail:vmail "$DATA/IdleMaildir"
+cat > "$DATA/dovecot.passwd" <<EOF
+$MAIL_USER:{PLAIN}$MAIL_PASSWORD
+idle@rangedesk.local:{PLAIN}$MAIL_PASSWORD::::::userdb_mail=maildir:$DATA/IdleMaildir
+EOF
 cat > "$DATA/dovecot.conf" <<EOF
 protocols = imap
 listen = 127.0.0.1
