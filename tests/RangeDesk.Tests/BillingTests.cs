@@ -36,16 +36,6 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
         return (await _app.Db(db => db.ShootingRange.AsNoTracking().SingleAsync(r => r.Id == id)), email);
     }
 
-    private async Task<Invoice> IssueProforma(Guid rangeId)
-    {
-        using var scope = _app.Services.CreateScope();
-        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        var range = await db.ShootingRange.Include(r => r.CreatedByUser).SingleAsync(r => r.Id == rangeId);
-        var basic = await db.SubscriptionPlanDefinition.SingleAsync(p => p.Plan == SubscriptionPlan.Basic);
-        return await scope.ServiceProvider.GetRequiredService<SubscriptionBillingService>()
-            .CreateProformaAsync(range, basic, BillingPeriod.Monthly, SubscriptionPlan.Basic);
-    }
-
     private async Task SendBankMail(string variableSymbol, long amount, string? from = null)
     {
         from ??= _app.Services.GetRequiredService<IConfiguration>()["PaymentEmail:SenderFilter"];
@@ -110,7 +100,7 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
     public async Task A_bank_mail_pays_the_proforma_issues_the_final_invoice_and_extends_the_subscription()
     {
         var (range, ownerEmail) = await NewRange();
-        var proforma = await IssueProforma(range.Id);
+        var proforma = await _app.BasicProforma(range.Id);
         await SendBankMail(proforma.VariableSymbol!, proforma.Amount);
 
         await Eventually(() => _app.Db(db => db.Invoices.AnyAsync(i => i.Id == proforma.Id && i.Status == InvoiceStatus.Paid)));
@@ -132,7 +122,7 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
     public async Task A_wrong_amount_or_a_wrong_sender_leaves_the_proforma_unpaid()
     {
         var (range, _) = await NewRange();
-        var proforma = await IssueProforma(range.Id);
+        var proforma = await _app.BasicProforma(range.Id);
         await SendBankMail(proforma.VariableSymbol!, proforma.Amount + 100);
         await Eventually(() => _app.Audited("PaymentEmailProformaNotFound", proforma.VariableSymbol));
 

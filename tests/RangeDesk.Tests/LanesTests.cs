@@ -1,9 +1,6 @@
 using System.Net;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
-using RangeDesk.Data;
 using RangeDesk.Data.Entities;
-using RangeDesk.Services.Billing;
 
 namespace RangeDesk.Tests;
 
@@ -84,14 +81,7 @@ public class LanesTests : IClassFixture<AppFactory>
         var ownerEmail = AppFactory.NewEmail("owner");
         var owner = await Browser.SignUp(_app, ownerEmail);
         var rangeId = await _app.CreateRange(await _app.User(ownerEmail));
-        using (var scope = _app.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var billing = scope.ServiceProvider.GetRequiredService<SubscriptionBillingService>();
-            var range = await db.ShootingRange.Include(r => r.CreatedByUser).SingleAsync(r => r.Id == rangeId);
-            var basic = await db.SubscriptionPlanDefinition.SingleAsync(p => p.Plan == SubscriptionPlan.Basic);
-            await billing.ApplyPaidProformaAsync(await billing.CreateProformaAsync(range, basic, BillingPeriod.Monthly, SubscriptionPlan.Basic));
-        }
+        await _app.BasicProforma(rangeId, pay: true);
         Assert.Equal(HttpStatusCode.OK, (await owner.Get($"/Ranges/Weapons?id={rangeId}")).StatusCode);
 
         var first = await SaveLane(_app, owner, rangeId, "Stav 1");

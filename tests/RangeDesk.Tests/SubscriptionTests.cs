@@ -9,9 +9,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
-using RangeDesk.Data;
 using RangeDesk.Data.Entities;
-using RangeDesk.Services.Billing;
 using RangeDesk.Services.Security;
 
 namespace RangeDesk.Tests;
@@ -145,15 +143,7 @@ public class SubscriptionTests : IClassFixture<AppFactory>
         Assert.True(await Has((await _app.User(adminEmail)).Id, basicRange, ShootingRangePermission.Weapons_Manage));
 
         // Basic, paid through the billing code: its five permissions and nothing else, owner or not.
-        using (var scope = _app.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var billing = scope.ServiceProvider.GetRequiredService<SubscriptionBillingService>();
-            var range = await db.ShootingRange.Include(r => r.CreatedByUser).SingleAsync(r => r.Id == basicRange);
-            var basic = await db.SubscriptionPlanDefinition.SingleAsync(p => p.Plan == SubscriptionPlan.Basic);
-            var proforma = await billing.CreateProformaAsync(range, basic, BillingPeriod.Monthly, SubscriptionPlan.Basic);
-            await billing.ApplyPaidProformaAsync(proforma);
-        }
+        await _app.BasicProforma(basicRange, pay: true);
         foreach (var allowed in new[] { ShootingRangePermission.Weapons_Manage, ShootingRangePermission.Employees_Manage,
                      ShootingRangePermission.Visits_Record, ShootingRangePermission.Lane_Manage, ShootingRangePermission.Subscription_Manage })
             Assert.True(await Has(ownerUser.Id, basicRange, allowed), allowed.ToString());

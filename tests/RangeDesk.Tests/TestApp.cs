@@ -9,6 +9,7 @@ using MimeKit;
 using RangeDesk.Data;
 using RangeDesk.Data.Entities;
 using RangeDesk.Models;
+using RangeDesk.Services.Billing;
 
 namespace RangeDesk.Tests;
 
@@ -105,6 +106,20 @@ public class AppFactory : WebApplicationFactory<Program>
         await db.SaveChangesAsync();
         return range.Id;
     });
+
+    /// <summary>A monthly Basic proforma issued through the billing code, and paid there when asked.</summary>
+    public async Task<Invoice> BasicProforma(Guid rangeId, bool pay = false)
+    {
+        using var scope = Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var billing = scope.ServiceProvider.GetRequiredService<SubscriptionBillingService>();
+        var range = await db.ShootingRange.Include(r => r.CreatedByUser).SingleAsync(r => r.Id == rangeId);
+        var basic = await db.SubscriptionPlanDefinition.SingleAsync(p => p.Plan == SubscriptionPlan.Basic);
+        var proforma = await billing.CreateProformaAsync(range, basic, BillingPeriod.Monthly, SubscriptionPlan.Basic);
+        if (pay)
+            await billing.ApplyPaidProformaAsync(proforma);
+        return proforma;
+    }
 
     /// <summary>An administrator grant, which no page of this code makes.</summary>
     public async Task MakeAdmin(string email)
