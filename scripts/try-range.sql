@@ -8,7 +8,8 @@ SET @range_name = 'Střelnice Pod Lesem';
 SET @range_address = 'Lesní 12, 110 00 Praha';
 
 SET @owner_id = (SELECT Id FROM AspNetUsers WHERE NormalizedEmail = UPPER(@owner_email));
-SET @range_id = UUID();
+-- A random id: UUID() differs only in its first digits here, and the billing symbol comes from the last ones.
+SET @range_id = LOWER(INSERT(INSERT(INSERT(INSERT(HEX(RANDOM_BYTES(16)), 9, 0, '-'), 14, 0, '-'), 19, 0, '-'), 24, 0, '-'));
 
 INSERT INTO ShootingRange (Id, Name, Address, Status, CreatedByUserId, CreatedAtUtc, ApprovedAtUtc,
     SubscriptionStatus, SubscriptionPlan, AutoRenewSubscription, SubscriptionCancelled, IsDeleted, SubscriptionTermsAccepted)
