@@ -56,7 +56,7 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
         var attachment = Assert.Single(message.Attachments.OfType<MimePart>());
         Assert.Equal(fileName, attachment.FileName);
         using var content = new MemoryStream();
-        attachment.Content.DecodeTo(content);
+        attachment.Content!.DecodeTo(content);
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(content.ToArray(), 0, 4));
     }
 
