@@ -115,7 +115,8 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
         Assert.Matches($"^{DateTime.Today.Year}-\\d{{4}}$", final.Number);
         var mail = await Mailbox.WaitFor(m => m.IsTo(ownerEmail) && m.Subject == "Daňový doklad za RangeDesk");
         AssertPdfAttachment(mail, $"Faktura_{final.Number}.pdf");
-        Assert.True(await _app.Audited("PaymentEmailProformaMatched", proforma.VariableSymbol));
+        // The job audits the match after the final invoice e-mail has gone out.
+        await Eventually(() => _app.Audited("PaymentEmailProformaMatched", proforma.VariableSymbol));
     }
 
     [Fact]
