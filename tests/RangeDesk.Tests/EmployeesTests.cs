@@ -14,6 +14,25 @@ public class EmployeesTests : IClassFixture<AppFactory>
         owner.Post($"/Ranges/Employees?id={rangeId}", "/Ranges/Employees?handler=InviteEmployee",
             ("id", rangeId.ToString()), ("InviteInput.Email", email));
 
+    /// <summary>Through the page: creates each role (name and one permission field), invites the address and assigns all the roles.</summary>
+    internal static async Task<Guid> Employ(AppFactory app, Browser owner, Guid rangeId, string email,
+        params (string Name, string Permission)[] roles)
+    {
+        var employees = $"/Ranges/Employees?id={rangeId}";
+        foreach (var (name, permission) in roles)
+            await owner.Post(employees, "/Ranges/Employees?handler=SaveRole", ("id", rangeId.ToString()),
+                ("NewRole.Name", name), ($"NewRole.{permission}", "true"));
+        await Invite(owner, rangeId, email);
+        var names = roles.Select(r => r.Name).ToList();
+        var (employeeId, roleIds) = await app.Db(async db => (
+            await db.ShootingRangeEmployee.Where(e => e.ShootingRangeId == rangeId && e.Email == email).Select(e => e.Id).SingleAsync(),
+            await db.ShootingRangeRoles.Where(r => r.ShootingRangeId == rangeId && names.Contains(r.Name)).Select(r => r.Id).ToListAsync()));
+        await owner.Post(employees, "/Ranges/Employees?handler=UpdateRoles", roleIds
+            .Select(id => ("selectedRoleIds", id.ToString()))
+            .Prepend(("employeeId", employeeId.ToString())).Prepend(("id", rangeId.ToString())).ToArray());
+        return employeeId;
+    }
+
     [Fact]
     public async Task Invitations_link_registered_users_mail_them_resend_and_refuse_bad_addresses()
     {

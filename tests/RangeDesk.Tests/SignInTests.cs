@@ -38,20 +38,20 @@ public class SignInTests : IClassFixture<AppFactory>
         var ownerEmail = AppFactory.NewEmail("owner");
         var owner = await Browser.SignUp(_app, ownerEmail);
         var ownerUser = await _app.User(ownerEmail);
-        var mine = await _app.CreateRange(ownerUser, name: "Moje schválená " + Guid.NewGuid().ToString("N")[..6]);
-        var pending = await _app.CreateRange(ownerUser, ShootingRangeStatus.Pending, "Moje čekající " + Guid.NewGuid().ToString("N")[..6]);
+        string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..6];
+        var (mine, pending, others) = (Unique("Moje schválená"), Unique("Moje čekající"), Unique("Cizí"));
+        var mineId = await _app.CreateRange(ownerUser, name: mine);
+        await _app.CreateRange(ownerUser, ShootingRangeStatus.Pending, pending);
         var otherEmail = AppFactory.NewEmail("other");
         await Browser.SignUp(_app, otherEmail);
-        var others = await _app.CreateRange(await _app.User(otherEmail), name: "Cizí " + Guid.NewGuid().ToString("N")[..6]);
-
-        string Name(Guid id) => _app.Db(db => Task.FromResult(db.ShootingRange.Single(r => r.Id == id).Name)).Result;
+        await _app.CreateRange(await _app.User(otherEmail), name: others);
 
         var page = await owner.Html("/Ranges/Accessable");
-        Assert.Contains(Name(mine), page);
-        Assert.Contains($"/Ranges/Weapons?id={mine}", page);
-        Assert.DoesNotContain(Name(pending), page);
-        Assert.DoesNotContain(Name(others), page);
-        Assert.True(await _app.Audited("ShootingRangeAccessableShown", mine.ToString()));
+        Assert.Contains(mine, page);
+        Assert.Contains($"/Ranges/Weapons?id={mineId}", page);
+        Assert.DoesNotContain(pending, page);
+        Assert.DoesNotContain(others, page);
+        Assert.True(await _app.Audited("ShootingRangeAccessableShown", mineId.ToString()));
 
         var adminEmail = AppFactory.NewEmail("admin");
         var admin = await Browser.SignUp(_app, adminEmail);
@@ -59,14 +59,14 @@ public class SignInTests : IClassFixture<AppFactory>
         await admin.Post("/Identity/Account/Login", "/Identity/Account/Login",
             ("Input.Email", adminEmail), ("Input.Password", "Heslo123!"));
         var adminPage = await admin.Html("/Ranges/Accessable");
-        Assert.Contains(Name(mine), adminPage);
-        Assert.Contains(Name(others), adminPage);
-        Assert.DoesNotContain(Name(pending), adminPage);
+        Assert.Contains(mine, adminPage);
+        Assert.Contains(others, adminPage);
+        Assert.DoesNotContain(pending, adminPage);
 
         var index = await admin.Html("/Ranges/Index");
-        Assert.Contains(Name(mine), index);
-        Assert.Contains(Name(others), index);
-        Assert.DoesNotContain(Name(pending), index);
+        Assert.Contains(mine, index);
+        Assert.Contains(others, index);
+        Assert.DoesNotContain(pending, index);
         Assert.True(await _app.Audited("ShootingRangeAdminListViewed"));
 
         var refused = await owner.Get("/Ranges/Index");

@@ -152,20 +152,11 @@ public class SubscriptionTests : IClassFixture<AppFactory>
         // On the trial's Pro plan the owner has everything; other employees the union of their roles.
         var (trialOwner, trialRange, trialOwnerUser) = await _app.OwnerWithTrial();
         Assert.True(await Has(trialOwnerUser.Id, trialRange, ShootingRangePermission.Reservations_View));
-        var employees = $"/Ranges/Employees?id={trialRange}";
-        await trialOwner.Post(employees, "/Ranges/Employees?handler=SaveRole", ("id", trialRange.ToString()),
-            ("NewRole.Name", "Zbrojíř"), ("NewRole.P_WeaponsManage", "true"));
-        await trialOwner.Post(employees, "/Ranges/Employees?handler=SaveRole", ("id", trialRange.ToString()),
-            ("NewRole.Name", "Správce návštěv"), ("NewRole.P_VisitsRecord", "true"));
         var staffEmail = AppFactory.NewEmail("staff");
         await Browser.SignUp(_app, staffEmail);
         var staffUser = await _app.User(staffEmail);
-        await trialOwner.Post(employees, "/Ranges/Employees?handler=InviteEmployee", ("id", trialRange.ToString()), ("InviteInput.Email", staffEmail));
-        var (employeeId, roleIds) = await _app.Db(async db => (
-            (await db.ShootingRangeEmployee.SingleAsync(e => e.UserId == staffUser.Id)).Id,
-            await db.ShootingRangeRoles.Where(r => r.ShootingRangeId == trialRange).Select(r => r.Id).ToListAsync()));
-        await trialOwner.Post(employees, "/Ranges/Employees?handler=UpdateRoles", ("id", trialRange.ToString()),
-            ("employeeId", employeeId.ToString()), ("selectedRoleIds", roleIds[0].ToString()), ("selectedRoleIds", roleIds[1].ToString()));
+        await EmployeesTests.Employ(_app, trialOwner, trialRange, staffEmail,
+            ("Zbrojíř", "P_WeaponsManage"), ("Správce návštěv", "P_VisitsRecord"));
 
         Assert.True(await Has(staffUser.Id, trialRange, ShootingRangePermission.Weapons_Manage));
         Assert.True(await Has(staffUser.Id, trialRange, ShootingRangePermission.Visits_Record));

@@ -25,16 +25,8 @@ public class VisitsTests : IClassFixture<AppFactory>
         var (owner, rangeId, _) = await _app.OwnerWithTrial();
         var weapon = await WeaponsTests.AddWeapon(_app, owner, rangeId, "Glock 17");
         var laneId = await LanesTests.SaveLane(_app, owner, rangeId, "Stav 1");
-        var employees = $"/Ranges/Employees?id={rangeId}";
-        await owner.Post(employees, "/Ranges/Employees?handler=SaveRole", ("id", rangeId.ToString()),
-            ("NewRole.Name", "Instruktor"), ("NewRole.P_ReservationsInstructor", "true"));
         var instructorEmail = AppFactory.NewEmail("instructor");
-        await owner.Post(employees, "/Ranges/Employees?handler=InviteEmployee", ("id", rangeId.ToString()), ("InviteInput.Email", instructorEmail));
-        var (instructorId, roleId) = await _app.Db(async db => (
-            await db.ShootingRangeEmployee.Where(e => e.Email == instructorEmail).Select(e => e.Id).SingleAsync(),
-            await db.ShootingRangeRoles.Where(r => r.ShootingRangeId == rangeId).Select(r => r.Id).SingleAsync()));
-        await owner.Post(employees, "/Ranges/Employees?handler=UpdateRoles", ("id", rangeId.ToString()),
-            ("employeeId", instructorId.ToString()), ("selectedRoleIds", roleId.ToString()));
+        var instructorId = await EmployeesTests.Employ(_app, owner, rangeId, instructorEmail, ("Instruktor", "P_ReservationsInstructor"));
 
         var form = await owner.Html($"/Ranges/Visits?id={rangeId}");
         Assert.Contains($"<option value=\"{instructorId}\">{instructorEmail}</option>", form);
