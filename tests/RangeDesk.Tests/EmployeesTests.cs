@@ -44,8 +44,7 @@ public class EmployeesTests : IClassFixture<AppFactory>
         Assert.Equal(HttpStatusCode.Redirect, (await Invite(owner, rangeId, registeredEmail.ToUpperInvariant())).StatusCode);
         Assert.Equal(registered.Id, await _app.Db(db => db.ShootingRangeEmployee
             .Where(e => e.ShootingRangeId == rangeId && e.Email == registeredEmail).Select(e => e.UserId).SingleAsync()));
-        var mail = await Mailbox.WaitFor(m => m.IsTo(registeredEmail));
-        Assert.StartsWith("Byl jste přidělen ke střelnici", mail.Subject);
+        await Mailbox.WaitFor(m => m.IsTo(registeredEmail) && m.Subject.StartsWith("Byl jste přidělen ke střelnici"));
         Assert.True(await _app.Audited("EmailSent", registeredEmail));
 
         var unknownEmail = AppFactory.NewEmail("unknown");

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Text.RegularExpressions;
+using Microsoft.EntityFrameworkCore;
 using RangeDesk.Data.Entities;
 
 namespace RangeDesk.Tests;
@@ -11,11 +13,28 @@ public class SignInTests : IClassFixture<AppFactory>
     public SignInTests(AppFactory app) => _app = app;
 
     [Fact]
-    public async Task A_new_account_registers_logs_out_and_logs_in_again()
+    public async Task An_invited_address_registers_with_its_name_confirms_its_email_logs_out_and_logs_in_again()
     {
+        var (owner, rangeId, _) = await _app.OwnerWithTrial();
         var email = AppFactory.NewEmail("user");
-        var browser = await Browser.SignUp(_app, email);
-        Assert.Contains(email, await browser.Html("/Ranges/Accessable"));
+        await owner.Post($"/Ranges/Employees?id={rangeId}", "/Ranges/Employees?handler=InviteEmployee",
+            ("id", rangeId.ToString()), ("InviteInput.Email", email));
+
+        var noName = await new Browser(_app).Post("/Identity/Account/Register", "/Identity/Account/Register",
+            ("Input.FullName", ""), ("Input.Email", email), ("Input.Password", "Heslo123!"), ("Input.ConfirmPassword", "Heslo123!"));
+        Assert.Contains("Zadej jméno a příjmení.", await Browser.Text(noName));
+        Assert.False(await _app.Db(db => db.Users.AnyAsync(u => u.NormalizedEmail == email.ToUpperInvariant())));
+
+        // The invitation stored the address lower-cased; the account is registered in capitals.
+        email = email.ToUpperInvariant();
+        var browser = await Browser.SignUp(_app, email, "Věra Pokorná");
+        Assert.Contains($"/Ranges/Weapons?id={rangeId}", await browser.Html("/Ranges/Accessable"));
+        Assert.Contains("Věra Pokorná", await owner.Html($"/Ranges/Employees?id={rangeId}"));
+
+        var mail = await Mailbox.WaitFor(m => m.IsTo(email) && m.Subject == "RangeDesk – potvrzení e-mailu");
+        var link = WebUtility.HtmlDecode(Regex.Match(mail.HtmlBody, "href=\"([^\"]+)\"").Groups[1].Value);
+        Assert.Equal(HttpStatusCode.OK, (await browser.Get(link)).StatusCode);
+        Assert.True((await _app.User(email)).EmailConfirmed);
 
         await browser.Post("/Ranges/Accessable", "/Identity/Account/Logout", ("returnUrl", "/"));
         var signedOut = await browser.Get("/Ranges/Accessable");

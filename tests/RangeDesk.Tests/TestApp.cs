@@ -158,10 +158,10 @@ public class Browser
         _http = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
     }
 
-    public static async Task<Browser> SignUp(WebApplicationFactory<Program> factory, string email)
+    public static async Task<Browser> SignUp(WebApplicationFactory<Program> factory, string email, string fullName = "Jan Novák")
     {
         var browser = new Browser(factory);
-        var response = await browser.Post("/Identity/Account/Register", "/Identity/Account/Register",
+        var response = await browser.Post("/Identity/Account/Register", "/Identity/Account/Register", ("Input.FullName", fullName),
             ("Input.Email", email), ("Input.Password", "Heslo123!"), ("Input.ConfirmPassword", "Heslo123!"));
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         return browser;
