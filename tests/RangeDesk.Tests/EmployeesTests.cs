@@ -44,7 +44,7 @@ public class EmployeesTests : IClassFixture<AppFactory>
         Assert.Equal(HttpStatusCode.Redirect, (await Invite(owner, rangeId, registeredEmail.ToUpperInvariant())).StatusCode);
         Assert.Equal(registered.Id, await _app.Db(db => db.ShootingRangeEmployee
             .Where(e => e.ShootingRangeId == rangeId && e.Email == registeredEmail).Select(e => e.UserId).SingleAsync()));
-        await Mailbox.WaitFor(m => m.IsTo(registeredEmail) && m.Subject.StartsWith("Byl jste přidělen ke střelnici"));
+        await Mailbox.WaitFor(m => m.IsTo(registeredEmail) && m.Subject?.StartsWith("Byl jste přidělen ke střelnici") == true);
         Assert.True(await _app.Audited("EmailSent", registeredEmail));
 
         var unknownEmail = AppFactory.NewEmail("unknown");

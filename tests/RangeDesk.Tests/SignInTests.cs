@@ -32,7 +32,7 @@ public class SignInTests : IClassFixture<AppFactory>
         Assert.Contains("Věra Pokorná", await owner.Html($"/Ranges/Employees?id={rangeId}"));
 
         var mail = await Mailbox.WaitFor(m => m.IsTo(email) && m.Subject == "RangeDesk – potvrzení e-mailu");
-        var link = WebUtility.HtmlDecode(Regex.Match(mail.HtmlBody, "href=\"([^\"]+)\"").Groups[1].Value);
+        var link = WebUtility.HtmlDecode(Regex.Match(mail.HtmlBody!, "href=\"([^\"]+)\"").Groups[1].Value);
         Assert.Equal(HttpStatusCode.OK, (await browser.Get(link)).StatusCode);
         Assert.True((await _app.User(email)).EmailConfirmed);
 
