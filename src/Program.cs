@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using RangeDesk.Models;
@@ -9,6 +10,9 @@ using RangeDesk.Services.Implementations;
 using RangeDesk.Services.Interfaces;
 using RangeDesk.Services.Payments;
 using RangeDesk.Services.Security;
+
+// Dates and amounts inside the Czech texts (pages, e-mails, invoices) follow cs-CZ, in requests and background jobs alike.
+CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("cs-CZ");
 
 var builder = WebApplication.CreateBuilder(args);
 

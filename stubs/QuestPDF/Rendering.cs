@@ -1,9 +1,13 @@
 // Stand-in for the QuestPDF package, which no registry here serves: lays the recorded descriptors out as a
 // MigraDocCore document and writes it as PDF with PdfSharpCore (unicode, font family "DejaVu Sans").
 using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
 using MigraDocCore.DocumentObjectModel;
 using MigraDocCore.DocumentObjectModel.Tables;
 using MigraDocCore.Rendering;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 using QuestPDF.Fluent;
 
 namespace QuestPDF.Rendering
@@ -80,7 +84,7 @@ namespace QuestPDF.Rendering
             switch (content)
             {
                 case TextDescriptor text:
-                    RenderText(text, target.AddParagraph(), fontSize, alignRight, textPadding);
+                    RenderText(text, target.AddParagraph(), width, fontSize, alignRight, textPadding);
                     break;
                 case PageBreakMarker:
                     target.AddPageBreak();
@@ -139,7 +143,8 @@ namespace QuestPDF.Rendering
             }
         }
 
-        private static void RenderText(TextDescriptor text, Paragraph paragraph, float fontSize, bool alignRight, Box? padding)
+        private static void RenderText(TextDescriptor text, Paragraph paragraph, float width, float fontSize, bool alignRight,
+            Box? padding)
         {
             paragraph.Format.Font.Size = fontSize;
             if (alignRight)
@@ -166,10 +171,44 @@ namespace QuestPDF.Rendering
                         formatted.AddNumPagesField();
                         break;
                     default:
-                        formatted.AddText(span.Text);
+                        AddWrapped(formatted, span.Text, new XFont(FontFamily, span.Size ?? fontSize,
+                            span.Bold ? XFontStyle.Bold : XFontStyle.Regular, new XPdfFontOptions(PdfFontEncoding.Unicode)), width);
                         break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Text stays inside its column: MigraDoc wraps after spaces and hyphens, and a word wider than the column is
+        /// broken here where it reaches the column's edge, measured with the font it is laid out with.
+        /// </summary>
+        private static void AddWrapped(FormattedText formatted, string text, XFont font, float width)
+        {
+            var graphics = XGraphics.CreateMeasureContext(new XSize(width, width), XGraphicsUnit.Point, XPageDirection.Downwards);
+            bool Fits(string part) => graphics.MeasureString(part.TrimEnd(' '), font).Width <= width;
+            var line = new StringBuilder();
+            foreach (var word in Regex.Split(text, "(?<=[ -])"))
+            {
+                if (Fits(word))
+                {
+                    line.Append(word);
+                    continue;
+                }
+                var piece = "";
+                foreach (var c in word)
+                {
+                    if (piece.Length > 0 && !Fits(piece + c))
+                    {
+                        formatted.AddText(line.Append(piece).ToString());
+                        formatted.AddLineBreak();
+                        line.Clear();
+                        piece = "";
+                    }
+                    piece += c;
+                }
+                line.Append(piece);
+            }
+            formatted.AddText(line.ToString());
         }
 
         private static Table NewTable(DocumentElements target)

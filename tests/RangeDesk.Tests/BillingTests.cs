@@ -86,6 +86,7 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
 
         var mail = await Mailbox.WaitFor(m => m.IsTo(ownerEmail) && m.Subject == "Zálohová faktura za RangeDesk");
         Assert.Contains(proforma.Number, mail.HtmlBody);
+        Assert.Contains($"na období {proforma.PeriodFrom:dd.MM.yyyy} – {proforma.PeriodTo:dd.MM.yyyy}", mail.HtmlBody);
         AssertPdfAttachment(mail, $"Zalohova_faktura_{proforma.Number}.pdf");
 
         using (var again = _app.Restart(("PaymentEmail:User", "idle@rangedesk.local")))
