@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Identity;
@@ -12,6 +13,17 @@ using RangeDesk.Models;
 using RangeDesk.Services.Billing;
 
 namespace RangeDesk.Tests;
+
+/// <summary>The tests run in the ranges' own time zone, where local time and UTC differ.</summary>
+internal static class PragueTime
+{
+    [ModuleInitializer]
+    internal static void Set()
+    {
+        Environment.SetEnvironmentVariable("TZ", "Europe/Prague");
+        TimeZoneInfo.ClearCachedData();
+    }
+}
 
 /// <summary>
 /// The real app against the local services, on a database of its own (dropped at the end). Its payment

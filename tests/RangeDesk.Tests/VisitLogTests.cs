@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using ClosedXML.Excel;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using RangeDesk.Services.Exports;
 
@@ -13,15 +14,25 @@ public class VisitLogTests : IClassFixture<AppFactory>
     private readonly AppFactory _app;
     private Browser _owner = null!;
     private Guid _rangeId;
+    private string _instructor = null!;
 
     public VisitLogTests(AppFactory app) => _app = app;
+
+    /// <summary>When the range's visitors came, in the time of the app's machine (the tests run in Prague time).</summary>
+    private async Task<List<DateTime>> LocalStarts() =>
+        (await _app.Db(db => db.ShootingRangeVisits.Where(v => v.ShootingRangeId == _rangeId).Select(v => v.StartAtUtc).ToListAsync()))
+            .Select(start => start.ToLocalTime()).ToList();
 
     private async Task WithThreeVisits()
     {
         (_owner, _rangeId, _) = await _app.OwnerWithTrial();
         var laneId = await LanesTests.SaveLane(_app, _owner, _rangeId, "Stav 1");
-        foreach (var visitor in new[] { "Alena Horáková", "Bohumil Hrabal", "Cyril Novák" })
+        _instructor = AppFactory.NewEmail("instructor");
+        var instructorId = await EmployeesTests.Employ(_app, _owner, _rangeId, _instructor, ("Instruktor", "P_ReservationsInstructor"));
+        foreach (var visitor in new[] { "Alena Horáková", "Bohumil Hrabal" })
             Assert.Equal(HttpStatusCode.Redirect, (await VisitsTests.CheckIn(_owner, _rangeId, visitor, laneId)).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await VisitsTests.CheckIn(_owner, _rangeId, "Cyril Novák", laneId,
+            ("NewVisit.InstructorEmployeeId", instructorId.ToString()))).StatusCode);
     }
 
     [Fact]
@@ -64,6 +75,9 @@ public class VisitLogTests : IClassFixture<AppFactory>
         Assert.Equal(2, sheet.LastRowUsed()!.RowNumber());
         Assert.Equal("Cyril Novák", sheet.Cell(2, 4).GetString());
         Assert.Equal("Stav 1", sheet.Cell(2, 5).GetString());
+        Assert.Equal(_instructor, sheet.Cell(2, 8).GetString());
+        var start = (await LocalStarts()).Max();
+        Assert.Equal((start.ToString("dd.MM.yyyy"), start.ToString("HH:mm")), (sheet.Cell(2, 1).GetString(), sheet.Cell(2, 2).GetString()));
         Assert.True(await _app.Audited("VisitLogExportExcel", _rangeId.ToString()));
     }
 
@@ -83,6 +97,8 @@ public class VisitLogTests : IClassFixture<AppFactory>
             Assert.True(verification.Verify(export.Id, _rangeId, 3, export.VerificationCode.ToUpperInvariant()));
             Assert.False(verification.Verify(export.Id, _rangeId, 4, export.VerificationCode));
         }
+        var keyless = new ExportVerificationService(new ConfigurationBuilder().Build());
+        Assert.Throws<InvalidOperationException>(() => keyless.GenerateCode(export.Id, _rangeId, 3));
 
         var file = Path.GetTempFileName();
         await File.WriteAllBytesAsync(file, pdf);
@@ -95,5 +111,7 @@ public class VisitLogTests : IClassFixture<AppFactory>
         Assert.Contains("Počet záznamů: 3", text);
         Assert.Contains("Bohumil Hrabal", text);
         Assert.Contains("Strana 2 / 2", text);
+        var cells = string.Concat(text.Where(c => !char.IsWhiteSpace(c)));
+        Assert.All(await LocalStarts(), start => Assert.Contains(start.ToString("dd.MM.yyyyHH:mm") + "-", cells));
     }
 }

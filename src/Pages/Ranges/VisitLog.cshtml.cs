@@ -101,7 +101,9 @@ namespace RangeDesk.Pages.Ranges
 
             // Načti střelnici a ověř, že existuje
             Range = await _db.ShootingRange
-                .FirstAsync(r => r.Id == rangeId);
+                .FirstOrDefaultAsync(r => r.Id == rangeId);
+            if (Range == null)
+                return NotFound();
 
             // Základní query pro tuhle střelnici + navigační property
             var baseQuery = _db.ShootingRangeVisits

@@ -5,16 +5,18 @@ namespace RangeDesk.Services.Exports;
 
 public class ExportVerificationService
 {
-    private readonly string _secret;
+    private readonly string? _secret;
 
     public ExportVerificationService(IConfiguration config)
     {
-        _secret = config["Export:SecretKey"] ?? "CHANGE_ME";
+        _secret = config["Export:SecretKey"];
     }
 
     public string GenerateCode(Guid exportId, Guid shootingRangeId, int recordCount)
     {
         string payload = $"{exportId}|{shootingRangeId}|{recordCount}";
+        if (string.IsNullOrWhiteSpace(_secret))
+            throw new InvalidOperationException("Export:SecretKey is not configured.");
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(_secret));
         var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(payload));
 

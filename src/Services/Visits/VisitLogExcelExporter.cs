@@ -20,9 +20,9 @@ namespace RangeDesk.Services.Visits
             var r = 2;
             foreach (var row in rows)
             {
-                sheet.Cell(r, 1).Value = row.StartAtUtc.ToString("dd.MM.yyyy");
-                sheet.Cell(r, 2).Value = row.StartAtUtc.ToString("HH:mm");
-                sheet.Cell(r, 3).Value = row.EndAtUtc?.ToString("HH:mm") ?? "-";
+                sheet.Cell(r, 1).Value = row.StartAtUtc.ToLocalTime().ToString("dd.MM.yyyy");
+                sheet.Cell(r, 2).Value = row.StartAtUtc.ToLocalTime().ToString("HH:mm");
+                sheet.Cell(r, 3).Value = row.EndAtUtc?.ToLocalTime().ToString("HH:mm") ?? "-";
                 sheet.Cell(r, 4).Value = row.VisitorName;
                 sheet.Cell(r, 5).Value = row.LaneName;
                 sheet.Cell(r, 6).Value = row.IdentityVerification;

@@ -65,7 +65,7 @@ namespace RangeDesk.Services.Visits
                         col.Item().Border(0.5f).Padding(10).Column(m =>
                         {
                             m.Item().Text("Souhrn exportu").SemiBold();
-                            m.Item().Text($"Exportováno: {settings.ExportedAt:dd.MM.yyyy HH:mm}");
+                            m.Item().Text($"Exportováno: {settings.ExportedAt.ToLocalTime():dd.MM.yyyy HH:mm}");
                             m.Item().Text($"Exportoval: {settings.ExportedBy}");
                             // The count comes from settings.RecordCount, and rows.Count is not
                             // consulted.
@@ -140,14 +140,14 @@ namespace RangeDesk.Services.Visits
                                 // left to right. One missing or extra cell would shift every later
                                 // row.
                                 table.Cell().Element(CellStyle)
-                                    .Text(row.StartAtUtc.ToString("dd.MM.yyyy"));
+                                    .Text(row.StartAtUtc.ToLocalTime().ToString("dd.MM.yyyy"));
 
                                 table.Cell().Element(CellStyle)
-                                    .Text(row.StartAtUtc.ToString("HH:mm"));
+                                    .Text(row.StartAtUtc.ToLocalTime().ToString("HH:mm"));
 
                                 // A visit without EndAtUtc shows "-".
                                 table.Cell().Element(CellStyle)
-                                    .Text(row.EndAtUtc?.ToString("HH:mm") ?? "-");
+                                    .Text(row.EndAtUtc?.ToLocalTime().ToString("HH:mm") ?? "-");
 
                                 table.Cell().Element(CellStyle)
                                     .Text(row.VisitorName);
