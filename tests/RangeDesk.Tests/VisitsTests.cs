@@ -11,7 +11,7 @@ public class VisitsTests : IClassFixture<AppFactory>
 
     public VisitsTests(AppFactory app) => _app = app;
 
-    internal static Task<HttpResponseMessage> CheckIn(Browser browser, Guid rangeId, string visitor, Guid laneId,
+    internal static Task<HttpResponseMessage> CheckIn(Browser browser, Guid rangeId, string visitor, Guid? laneId,
         params (string, string)[] more) =>
         browser.Post($"/Ranges/Visits?id={rangeId}", "/Ranges/Visits?handler=CreateVisit", new[]
         {
@@ -46,9 +46,13 @@ public class VisitsTests : IClassFixture<AppFactory>
     }
 
     [Fact]
-    public async Task A_check_in_without_a_name_is_refused_and_audited()
+    public async Task A_check_in_without_a_name_or_a_lane_is_refused_and_audited()
     {
         var (owner, rangeId, _) = await _app.OwnerWithTrial();
+        var noLane = await CheckIn(owner, rangeId, "Jan Novák", null);
+        Assert.Equal(HttpStatusCode.OK, noLane.StatusCode);
+        Assert.Contains("The RangeLaneId field is required.", await Browser.Text(noLane));
+
         var laneId = await LanesTests.SaveLane(_app, owner, rangeId, "Stav 1");
         var response = await CheckIn(owner, rangeId, "", laneId);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -348,7 +348,7 @@ public class VisitsModel : PageModel
         }
 
         var visit = await _db.ShootingRangeVisits
-            .FirstOrDefaultAsync(v => v.Id == EndVisit.VisitId && v.ShootingRangeId == Id.Value);
+            .FirstOrDefaultAsync(v => v.Id == EndVisit.VisitId && v.ShootingRangeId == Id.Value && v.EndAtUtc == null);
 
         if (visit == null)
         {
@@ -513,7 +513,7 @@ public class VisitsModel : PageModel
         public string IdentityDocumentNumber { get; set; } = string.Empty;
 
         [Required]
-        public Guid RangeLaneId { get; set; }
+        public Guid? RangeLaneId { get; set; }
 
         public Guid? InstructorEmployeeId { get; set; }
 
