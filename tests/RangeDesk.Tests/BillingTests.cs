@@ -95,6 +95,16 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
             await Task.Delay(5000);
         }
         Assert.Single(await Proformas());
+
+        // Unpaid since yesterday: the range has no running subscription, so its renewal start is today.
+        await _app.Db(db => db.Invoices.Where(i => i.Id == proforma.Id).ExecuteUpdateAsync(i => i
+            .SetProperty(p => p.PeriodFrom, p => p.PeriodFrom.AddDays(-1)).SetProperty(p => p.PeriodTo, p => p.PeriodTo.AddDays(-1))));
+        using (var nextDay = _app.Restart(("PaymentEmail:User", "idle@rangedesk.local")))
+        {
+            _ = nextDay.Services;
+            await Task.Delay(5000);
+        }
+        Assert.Single(await Proformas());
     }
 
     [Fact]

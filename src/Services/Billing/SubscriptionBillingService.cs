@@ -123,8 +123,8 @@ namespace RangeDesk.Services.Billing
 
 
 
-            // Created as Sent; the renewal job treats a Sent proforma with the same PeriodFrom as
-            // already issued.
+            // Created as Sent; the renewal job treats a Sent proforma whose period covers its start
+            // as already issued.
             var invoice = new Invoice
 
             {

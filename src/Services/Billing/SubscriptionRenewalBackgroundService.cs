@@ -170,8 +170,9 @@ namespace RangeDesk.Services.Billing
 
 
 
-                // Only unpaid proformas count; once one is paid, ValidTo moves forward and so does
-                // start.
+                // Only unpaid proformas whose period covers start count; once one is paid, ValidTo
+                // moves forward and so does start. A lapsed range's start moves with today, so its
+                // unpaid proforma from an earlier day still counts until its period ends.
                 var exists = await db.Invoices.AnyAsync(i =>
 
                     i.Type == InvoiceType.Proforma &&
@@ -180,7 +181,7 @@ namespace RangeDesk.Services.Billing
 
                     i.RangeId == range.Id &&
 
-                    i.PeriodFrom == start, ct);
+                    i.PeriodFrom <= start && i.PeriodTo >= start, ct);
 
 
 
