@@ -85,11 +85,11 @@ public class PaymentEmailBackgroundService : BackgroundService
 
         foreach (var uid in uids)
         {
-            var message = await inbox.GetMessageAsync(uid, ct);
-            var body = message.TextBody ?? message.HtmlBody ?? string.Empty;
-
             try
             {
+                var message = await inbox.GetMessageAsync(uid, ct);
+                var body = message.TextBody ?? message.HtmlBody ?? string.Empty;
+
                 // Ověření, že je e-mail opravdu od nastaveného odesílatele — jinak by se
                 // dal podvrhnout platební e-mail. Kontrolu lze vypnout prázdným SenderFilter.
                 if (!string.IsNullOrWhiteSpace(_options.SenderFilter))
@@ -195,7 +195,7 @@ public class PaymentEmailBackgroundService : BackgroundService
         long? amount = null;
         if (amountMatch.Success)
         {
-            var raw = amountMatch.Groups[1].Value.Replace(" ", "").Replace(",", ".");
+            var raw = Regex.Replace(amountMatch.Groups[1].Value, @"\s", "").Replace(",", ".");
             if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out var asDecimal))
             {
                 amount = (long)(asDecimal * 100m);
