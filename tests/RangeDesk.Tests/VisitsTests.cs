@@ -16,7 +16,7 @@ public class VisitsTests : IClassFixture<AppFactory>
         browser.Post($"/Ranges/Visits?id={rangeId}", "/Ranges/Visits?handler=CreateVisit", new[]
         {
             ("id", rangeId.ToString()), ("NewVisit.VisitorFullName", visitor), ("NewVisit.IdentityDocumentType", "NationalId"),
-            ("NewVisit.IdentityDocumentNumber", "OP123"), ("NewVisit.RangeLaneId", laneId.ToString())
+            ("NewVisit.IdentityDocumentNumber", "OP123"), ("NewVisit.RangeLaneId", $"{laneId}")
         }.Concat(more).ToArray());
 
     [Fact]
