@@ -89,21 +89,19 @@ public class BillingTests : IClassFixture<PaymentInboxApp>
         Assert.Contains($"na období {proforma.PeriodFrom:dd.MM.yyyy} – {proforma.PeriodTo:dd.MM.yyyy}", mail.HtmlBody);
         AssertPdfAttachment(mail, $"Zalohova_faktura_{proforma.Number}.pdf");
 
-        using (var again = _app.Restart(("PaymentEmail:User", "idle@rangedesk.local")))
+        async Task RestartAndWait()
         {
+            using var again = _app.Restart(("PaymentEmail:User", "idle@rangedesk.local"));
             _ = again.Services;
             await Task.Delay(5000);
         }
+        await RestartAndWait();
         Assert.Single(await Proformas());
 
         // Unpaid since yesterday: the range has no running subscription, so its renewal start is today.
         await _app.Db(db => db.Invoices.Where(i => i.Id == proforma.Id).ExecuteUpdateAsync(i => i
             .SetProperty(p => p.PeriodFrom, p => p.PeriodFrom.AddDays(-1)).SetProperty(p => p.PeriodTo, p => p.PeriodTo.AddDays(-1))));
-        using (var nextDay = _app.Restart(("PaymentEmail:User", "idle@rangedesk.local")))
-        {
-            _ = nextDay.Services;
-            await Task.Delay(5000);
-        }
+        await RestartAndWait();
         Assert.Single(await Proformas());
     }
 
